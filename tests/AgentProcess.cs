@@ -19,24 +19,22 @@ internal sealed class AgentProcess : IDisposable
 
     private static readonly string AgentExe = FindAgentExe();
     private readonly Process _process;
+    private readonly string _logPath;
     private int _nextId;
 
     public AgentProcess(string? configFile = null, bool waitUntilServing = true)
     {
-        WorkingDirectory = Directory.CreateTempSubdirectory("agent").FullName;
+        var workingDirectory = Directory.CreateTempSubdirectory("agent").FullName;
+        _logPath = Path.Combine(workingDirectory, "ALLEVEX.Instrumentation.UserSessionAgent.log");
         Assert.True(WineBooted.Value);
-        _process = Start("wine", configFile == null ? [AgentExe] : [AgentExe, configFile], WorkingDirectory);
+        _process = Start("wine", configFile == null ? [AgentExe] : [AgentExe, configFile], workingDirectory);
         if (waitUntilServing)
         {
             WaitForLog("Starting to monitor heart beat");
         }
     }
 
-    public string WorkingDirectory { get; }
-
-    public string Log => File.Exists(LogPath) ? File.ReadAllText(LogPath) : string.Empty;
-
-    private string LogPath => Path.Combine(WorkingDirectory, "ALLEVEX.Instrumentation.UserSessionAgent.log");
+    public string Log => File.Exists(_logPath) ? File.ReadAllText(_logPath) : string.Empty;
 
     /// <summary>Sends one request and returns its reply.</summary>
     public JObject Call(string method, object? parameters = null)
@@ -64,7 +62,7 @@ internal sealed class AgentProcess : IDisposable
 
     public int ExitCode => _process.ExitCode;
 
-    public void WaitForLog(string text)
+    private void WaitForLog(string text)
     {
         var deadline = DateTime.Now.AddSeconds(90);
         while (!Log.Contains(text))
