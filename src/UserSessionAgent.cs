@@ -31,6 +31,7 @@ namespace Torritix.TechHub.Instrumentation.UserSessionAgent
         private LeastDCFAgent _agent;
         private IDtpLog _log;
         private readonly object _signal = new object();
+        private bool _stopSignaled;
 
 
         #region User session handling
@@ -83,10 +84,13 @@ namespace Torritix.TechHub.Instrumentation.UserSessionAgent
                 StartCommandDispatcher();
                 StartMonitoringHeartBeat();
 
-                // Wait until to stop
+                // Wait until to stop; a stop signaled before this point is kept in _stopSignaled
                 lock (_signal)
                 {
-                    Monitor.Wait(_signal);
+                    while (!_stopSignaled)
+                    {
+                        Monitor.Wait(_signal);
+                    }
                 }
 
                 _log.Info("start terminating UserSessionAgent...");
@@ -96,10 +100,10 @@ namespace Torritix.TechHub.Instrumentation.UserSessionAgent
             }
             catch (Exception ex)
             {
-                _log.Error("User session agent terminated abnormally!").Debug(ex);
+                _log?.Error("User session agent terminated abnormally!").Debug(ex);
                 if (ex.InnerException != null)
                 {
-                    _log.Debug(ex.InnerException, "InnerException");
+                    _log?.Debug(ex.InnerException, "InnerException");
                 }
             }
         }
@@ -140,7 +144,7 @@ namespace Torritix.TechHub.Instrumentation.UserSessionAgent
             }
             catch (Exception ex)
             {
-                _log.Info("got exception while starting agent and loading plugins").Debug(ex);
+                _log?.Info("got exception while starting agent and loading plugins").Debug(ex);
                 throw new DtpException("UserSessionAgent failed to start agent");
             }
         }
@@ -248,6 +252,7 @@ namespace Torritix.TechHub.Instrumentation.UserSessionAgent
                     // and the agent.
                     lock (_signal)
                     {
+                        _stopSignaled = true;
                         Monitor.Pulse(_signal);
                     }
 
@@ -423,9 +428,12 @@ namespace Torritix.TechHub.Instrumentation.UserSessionAgent
                 _latestHeartBeatTime = DateTime.Now;
 
                 // Restarts the one-shot countdown so the next miss is counted 40 s after this
-                // heartbeat.
-                _heartBeatTimer.Enabled = false;
-                _heartBeatTimer.Enabled = true;
+                // heartbeat, once monitoring has started; before that, StartMonitoringHeartBeat arms it.
+                if (_heartBeatTimer.Enabled)
+                {
+                    _heartBeatTimer.Enabled = false;
+                    _heartBeatTimer.Enabled = true;
+                }
             }
 
             return null;
@@ -440,6 +448,7 @@ namespace Torritix.TechHub.Instrumentation.UserSessionAgent
             {
                 // Releases the constructor's Monitor.Wait, which then performs the orderly
                 // shutdown.
+                _stopSignaled = true;
                 Monitor.Pulse(_signal);
             }
 
