@@ -96,7 +96,7 @@ namespace Torritix.TechHub.Instrumentation.UserSessionAgent
                 _log.Info("start terminating UserSessionAgent...");
                 StopMonitoringHeartBeat();
                 StopCommandDispatcher();
-                StopDCFPAgentAndPlugins();
+                StopDCFAgentAndPlugins();
             }
             catch (Exception ex)
             {
@@ -271,7 +271,7 @@ namespace Torritix.TechHub.Instrumentation.UserSessionAgent
         {
             _commander.Stop();
         }
-        private void StopDCFPAgentAndPlugins()
+        private void StopDCFAgentAndPlugins()
         {
             _agent?.StopThread();
         }
