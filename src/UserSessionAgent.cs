@@ -42,7 +42,7 @@ namespace Torritix.TechHub.Instrumentation.UserSessionAgent
         /// Looks up the logged-on user of this process's session only when running elevated.
         /// Otherwise _sessionUserId stays null and CollectData runs as the process identity.
         /// </summary>
-        private void PrepareUserIndentity()
+        private void PrepareUserIdentity()
         {
             var principal = new WindowsPrincipal(WindowsIdentity.GetCurrent());
 
@@ -79,7 +79,7 @@ namespace Torritix.TechHub.Instrumentation.UserSessionAgent
                           $"Hello, this is in session {Process.GetCurrentProcess().SessionId}");
                 _log.Trace("run as user identity: " + WindowsIdentity.GetCurrent().Name);
 
-                PrepareUserIndentity();
+                PrepareUserIdentity();
 
                 StartCommandDispatcher();
                 StartMonitoringHeartBeat();
