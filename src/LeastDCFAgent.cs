@@ -72,7 +72,7 @@ internal class LeastDCFAgent : IAgent, IPluginManagerExposer, IAgentConfigExpose
                 }
                 catch (Exception ex)
                 {
-                    _log.Error($"failed to start plugin {(p as IAgentPlugin)?.GetModuleName()}");
+                    _log.Error($"failed to start plugin {p.GetModuleName()}");
                     _log.Debug(ex);
                     continue;
                 }
@@ -100,7 +100,7 @@ internal class LeastDCFAgent : IAgent, IPluginManagerExposer, IAgentConfigExpose
                 }
                 catch (Exception ex)
                 {
-                    _log.Error($"failed to stop plugin {(p as IAgentPlugin)?.GetModuleName()}");
+                    _log.Error($"failed to stop plugin {p.GetModuleName()}");
                     _log.Debug(ex);
                     continue;
                 }
